@@ -290,7 +290,7 @@ namespace TeleprompterApp
             }
         }
 
-        private void SaveWindowState()
+        public void SaveWindowState()
         {
             _settings.WindowLeft = Left;
             _settings.WindowTop = Top;
@@ -725,6 +725,12 @@ namespace TeleprompterApp
                 _settingsWindowOpen = false;
             }
 
+            ReloadSettings();
+        }
+
+        /// <summary>Called after a settings dialog closes, whether it saved or not.</summary>
+        public void ReloadSettings()
+        {
             // Reload settings after dialog closes
             _settings = AppSettings.Load();
             ApplySettings();

@@ -75,6 +75,8 @@ public class SystemTrayManager : IDisposable
         {
             try
             {
+                // As with the ⚙ button, the window's state is saved first so the dialog starts from it.
+                _mainWindow.SaveWindowState();
                 var settings = Models.AppSettings.Load();
                 // The settings window edits these live controls, which are looked up by their XAML
                 // names. If any is missing, nothing opens. A wrong element type throws and is
@@ -89,6 +91,7 @@ public class SystemTrayManager : IDisposable
                     // The dialog is modal, so the Invoke call, and with it the tray handler, stays
                     // blocked until the dialog closes.
                     settingsWindow.ShowDialog();
+                    _mainWindow.ReloadSettings();
                 }
             }
             catch (Exception ex)
