@@ -92,7 +92,7 @@ public class LicenseManagerTests : AppDataFolder
     {
         var lm = Started();
 
-        foreach (var key in new[] { "not a key", "abc.def.ghi", SignedWithAnotherKey() })
+        foreach (var key in new[] { "not a key", "not.base64!", SignedWithAnotherKey() })
         {
             var (ok, message) = lm.Activate(key);
 
