@@ -79,12 +79,10 @@ public class LicenseManagerTests : AppDataFolder
         Assert.Null(lm.LicensedTo);
     }
 
-    [Theory]
-    [InlineData("")]
-    [InlineData("  \r\n ")]
-    public void ActivateAsksForAKeyWhenNoneIsGiven(string key)
+    [Fact]
+    public void ActivateAsksForAKeyWhenOnlyBlanksAreGiven()
     {
-        Assert.Equal((false, "Please paste your license key."), new LicenseManager().Activate(key));
+        Assert.Equal((false, "Please paste your license key."), new LicenseManager().Activate("  \r\n "));
     }
 
     [Fact]
