@@ -38,8 +38,12 @@ namespace TeleprompterApp
             foreach (var c in Library.Collections.OrderBy(c => c.Order))
                 AddGroup(c.Id, c.Name, c.Color);
             AddGroup("", "Singles", null);
-            GroupList.SelectedItem = GroupList.Items.Cast<ListBoxItem>().First(i => (string)i.Tag == selectId);
+            SelectGroup(selectId);
         }
+
+        /// <summary>Selecting another group shows its scripts (GroupList_SelectionChanged).</summary>
+        private void SelectGroup(string id) =>
+            GroupList.SelectedItem = GroupList.Items.Cast<ListBoxItem>().First(i => (string)i.Tag == id);
 
         private void AddGroup(string id, string name, string? color)
         {
@@ -176,8 +180,9 @@ namespace TeleprompterApp
                 s.CollectionId = target;
             }
             App.SaveLibrary();
-            // Selecting the script's group (again) rebuilds the lists with the saved values.
-            RefreshGroups(s.CollectionId);
+            // The groups are unchanged; a moved script's new group is shown, then the script list is
+            // rebuilt with the saved values.
+            SelectGroup(s.CollectionId);
             RefreshScripts(s.Id);
         }
 
