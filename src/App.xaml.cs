@@ -19,8 +19,20 @@ namespace TeleprompterApp
         /// </summary>
         public static RecordingDetectionService? RecordingDetectionService { get; private set; }
 
-        /// <summary>Persist the library to disk.</summary>
-        public static void SaveLibrary() => TeleprompterApp.Services.ScriptStore.Save(Library);
+        /// <summary>Set when the stored library could not be read; it is then not saved over.</summary>
+        private static bool _libraryUnread;
+
+        /// <summary>Persist the library to disk; a failure is shown and the changes stay in memory.</summary>
+        public static void SaveLibrary()
+        {
+            if (_libraryUnread) return;
+            try { TeleprompterApp.Services.ScriptStore.Save(Library); }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Could not save the script library:\n" + ex.Message,
+                    "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
 
         protected override void OnStartup(StartupEventArgs e)
         {
@@ -29,9 +41,16 @@ namespace TeleprompterApp
             // keeps whatever state its constructor gave it.
             try { LicenseManager.Initialize(); } catch { }
 
-            // Load the on-disk library before any window reads it.
+            // Load the on-disk library before any window reads it. An unreadable file is reported
+            // and left as it is: the empty library used instead is not saved over it.
             try { Library = TeleprompterApp.Services.ScriptStore.Load(); }
-            catch { }
+            catch (Exception ex)
+            {
+                _libraryUnread = true;
+                MessageBox.Show("Could not read the script library:\n" + ex.Message +
+                    "\n\nThe file is left as it is: changes to the library are not saved in this session.",
+                    "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
 
             // If construction throws, RecordingDetectionService stays null; if Start throws, it
             // stays set but may not be running.

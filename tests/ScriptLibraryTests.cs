@@ -1,3 +1,4 @@
+using System.Text.Json;
 using TeleprompterApp.Models;
 using TeleprompterApp.Services;
 using Xunit;
@@ -71,18 +72,26 @@ public class ScriptLibraryTests : AppDataFolder
         Assert.Equal("Line one\nLine two", loaded.Current?.Content);
     }
 
-    [Theory]
-    [InlineData("{ \"CurrentScriptId\": \"x\", \"Collections\": null }", "x")]
-    [InlineData("{ not json", null)]
-    public void StoreFillsInMissingListsAndSurvivesACorruptFile(string content, string? current)
+    [Fact]
+    public void StoreFillsInMissingLists()
     {
         Directory.CreateDirectory(AppFolder);
-        File.WriteAllText(ScriptsFile, content);
+        File.WriteAllText(ScriptsFile, "{ \"CurrentScriptId\": \"x\", \"Collections\": null }");
 
         var loaded = ScriptStore.Load();
 
-        Assert.Equal(current, loaded.CurrentScriptId);
+        Assert.Equal("x", loaded.CurrentScriptId);
         Assert.Empty(loaded.Collections);
         Assert.Empty(loaded.Scripts);
+    }
+
+    [Fact]
+    public void StoreReportsAFileItCannotReadRatherThanAnEmptyLibrary()
+    {
+        Directory.CreateDirectory(AppFolder);
+        // One good script, then one whose Order is not a number.
+        File.WriteAllText(ScriptsFile, "{ \"Scripts\": [ { \"Id\": \"a\" }, { \"Order\": \"first\" } ] }");
+
+        Assert.ThrowsAny<JsonException>(() => ScriptStore.Load());
     }
 }

@@ -55,9 +55,8 @@ public class AppSettings
                 var json = JsonSerializer.Serialize(this, options);
                 var tempPath = SettingsPath + ".tmp";
                 File.WriteAllText(tempPath, json);
-                // The settings are written to a temp file first, so a failed write leaves the old
-                // settings in place.
-                if (File.Exists(SettingsPath)) File.Delete(SettingsPath);
+                // The settings are written to a temp file first and then moved over the old ones, so a
+                // failed write or move leaves the old settings in place.
                 File.Move(tempPath, SettingsPath, true);
             }
         }

@@ -17,48 +17,41 @@ public static class ScriptStore
 
     public static ScriptLibrary Load()
     {
-        try
+        // The lock serializes Load and Save within this process only.
+        lock (_lock)
         {
-            // The lock serializes Load and Save within this process only.
-            lock (_lock)
+            if (File.Exists(FilePath))
             {
-                if (File.Exists(FilePath))
+                var json = File.ReadAllText(FilePath);
+                var lib = JsonSerializer.Deserialize<ScriptLibrary>(json);
+                if (lib != null)
                 {
-                    var json = File.ReadAllText(FilePath);
-                    var lib = JsonSerializer.Deserialize<ScriptLibrary>(json);
-                    if (lib != null)
-                    {
-                        // Files lacking these lists deserialize them as null, so they are replaced
-                        // with empty lists.
-                        lib.Collections ??= new List<ScriptCollection>();
-                        lib.Scripts ??= new List<ScriptItem>();
-                        return lib;
-                    }
+                    // Files lacking these lists deserialize them as null, so they are replaced
+                    // with empty lists.
+                    lib.Collections ??= new List<ScriptCollection>();
+                    lib.Scripts ??= new List<ScriptItem>();
+                    return lib;
                 }
             }
         }
-        catch (Exception) { /* corrupted file → fall back to defaults */ }
-        // A missing or unreadable file yields an empty library. The next Save then overwrites the
-        // unreadable file.
+        // A missing file yields an empty library. An unreadable one throws, so the caller does not
+        // save an empty library over it.
         return new ScriptLibrary();
     }
 
     public static void Save(ScriptLibrary library)
     {
-        try
+        // A failure throws, so the caller can tell the user the scripts were not saved.
+        lock (_lock)
         {
-            lock (_lock)
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-                var json = JsonSerializer.Serialize(library,
-                    new JsonSerializerOptions { WriteIndented = true });
-                var temp = FilePath + ".tmp";
-                // The data is written to a temp file and then moved over the target, so a crash
-                // mid-write leaves the previous file intact.
-                File.WriteAllText(temp, json);
-                File.Move(temp, FilePath, true);
-            }
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+            var json = JsonSerializer.Serialize(library,
+                new JsonSerializerOptions { WriteIndented = true });
+            var temp = FilePath + ".tmp";
+            // The data is written to a temp file and then moved over the target, so a crash
+            // mid-write leaves the previous file intact.
+            File.WriteAllText(temp, json);
+            File.Move(temp, FilePath, true);
         }
-        catch (Exception) { /* best effort */ }
     }
 }

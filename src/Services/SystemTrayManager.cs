@@ -110,7 +110,10 @@ public class SystemTrayManager : IDisposable
     {
         if (_notifyIcon != null)
         {
+            var previous = _notifyIcon.Icon;
             _notifyIcon.Icon = GetAppIcon(isVisible);
+            // Each call loads a new icon; the one it replaces is freed, but not the shared system icon.
+            if (previous != Drawing.SystemIcons.Application) previous?.Dispose();
         }
     }
 
