@@ -123,8 +123,8 @@ public class SystemTrayManager : IDisposable
         {
             var assembly = System.Reflection.Assembly.GetExecutingAssembly();
             // The name must match the default namespace, folder and file of the embedded resource.
-            // Otherwise the generic system icon is used.
-            var resourceName = "TeleprompterApp.Resources.app.ico";
+            // Otherwise the generic system icon is used. A hidden window shows the grey icon.
+            var resourceName = isVisible ? "TeleprompterApp.Resources.app.ico" : "TeleprompterApp.Resources.app-hidden.ico";
             using (var stream = assembly.GetManifestResourceStream(resourceName))
             {
                 if (stream != null)
