@@ -99,7 +99,7 @@ public class RecordingDetectionService : IDisposable
             var settings = AppSettings.Load();
             
             // Collect the names of all running processes
-            var targetAppNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var runningProcessNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var processes = Process.GetProcesses();
             try
             {
@@ -107,7 +107,7 @@ public class RecordingDetectionService : IDisposable
                 {
                     // A process can exit between enumeration and reading its name. Such entries
                     // are skipped.
-                    try { targetAppNames.Add(p.ProcessName); }
+                    try { runningProcessNames.Add(p.ProcessName); }
                     catch (UnauthorizedAccessException) { }
                     catch { }
                 }
@@ -126,7 +126,7 @@ public class RecordingDetectionService : IDisposable
                 // Get base name without extension
                 string cleanName = Path.GetFileNameWithoutExtension(configName).Trim();
                 
-                if (targetAppNames.Contains(cleanName))
+                if (runningProcessNames.Contains(cleanName))
                 {
                     return true;
                 }
