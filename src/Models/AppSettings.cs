@@ -132,8 +132,7 @@ public class AppSettings
     public static string? GetLastTextFile()
     {
         // This reads the settings file from disk on every call.
-        var settings = Load();
-        return settings.LastTextFile;
+        return Load().LastTextFile;
     }
 }
 
